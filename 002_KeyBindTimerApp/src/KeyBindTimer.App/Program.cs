@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Interop;
+using KeyBindTimer.Core;
+
+namespace KeyBindTimer;
+
+static class Program
+{
+    [STAThread]
+    static void Main()
+    {
+        var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
+        var window = new SettingsWindow();
+        app.MainWindow = window;
+        app.Run(window);
+    }
+}
