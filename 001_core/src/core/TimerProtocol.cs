@@ -31,6 +31,10 @@ public sealed class TimerReplica
         revision = value.Revision;
         return true;
     }
+
+    /// <summary>Adopts an accepted snapshot as an update with its remaining time, else returns null.</summary>
+    public TimerUpdate? ApplyRemote(SharedTimer value, double roundTripSeconds, long generation) =>
+        Accept(value) ? new TimerUpdate(value, value.Remaining(roundTripSeconds), generation) : null;
 }
 
 /// <summary>Platform-neutral timer restart/reconciliation instruction.</summary>

@@ -7,6 +7,12 @@ using System.Text.Json.Serialization;
 
 namespace KeyBindTimer.Core;
 
+/// <summary>Process-wide sync identity and the JSON options of the server's snapshots.</summary>
+static class TimerSyncCore {
+    public static readonly string InstanceId = Guid.NewGuid().ToString();
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+}
+
 public sealed class TimerSyncClient : IDisposable {
     private readonly HttpClient http;
     private readonly bool ownsHttp;
@@ -84,7 +90,7 @@ public sealed class TimerSyncClient : IDisposable {
                     var remote = await response.Content.ReadFromJsonAsync<SharedTimer>(TimerSyncCore.Json, attemptCancel.Token).ConfigureAwait(false);
                     if (stop.IsCancellationRequested) return;
                     if (command.Generation != generation) continue;
-                    if (remote is not null && replica.ApplyRemote(remote) is { } update) Updated?.Invoke(update);
+                    if (remote is not null && replica.ApplyRemote(remote, Stopwatch.GetElapsedTime(command.Created).TotalSeconds, command.Generation) is { } update) Updated?.Invoke(update);
                     Status("Connected: private timer sync active");
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException || !stop.IsCancellationRequested) {
