@@ -38,6 +38,20 @@ public sealed class CoreTests
     }
 
     [Fact]
+    public void SettingsSaveAndLoadBackOrFallBackToDefaults()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "settings.json");
+        var saved = new Settings(12.5, "DISPLAY2", 0.25, 0.75, new Shortcut(2, 65), new Shortcut(4, 66), false);
+        saved.Save(path);
+        Assert.Equal(saved, Settings.Load(path));
+        File.WriteAllText(path, "{ broken");
+        Assert.Equal(new Settings(), Settings.Load(path));
+        File.WriteAllText(path, "{\"Seconds\":0}");
+        Assert.Equal(new Settings(), Settings.Load(path));
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
+
+    [Fact]
     public void ShortcutsFireOnceWithTheirModifiersAndNotWhilePaused()
     {
         var listener = new ShortcutListener();
