@@ -16,7 +16,7 @@ sealed class SettingsWindow : Window
     readonly Overlay overlay = new();
     readonly Countdown countdown = new(() => Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency);
     readonly KeyboardInput keyboard = new();
-    readonly TimerSyncClient sync = new();
+    readonly TimerSyncClient sync = new(Environment.GetEnvironmentVariable("KEYBINDTIMER_SYNC_URL") is { } url ? new Uri(url) : null);
     readonly DispatcherTimer ticker = new() { Interval = TimeSpan.FromMilliseconds(50) };
     readonly TextBox seconds = new();
     readonly ComboBox monitor = new();
