@@ -72,7 +72,7 @@ public sealed class TimerSyncClient : IDisposable {
             while (true) {
                 if (stop.IsCancellationRequested) return;
                 Command? command = null;
-                lock (gate) if (pending is var next && next is not null) {
+                lock (gate) if (pending is { } next) {
                     command = next; pending = null;
                 }
                 if (command is null) break;
