@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Interop;
-using KeyBindTimer.Core;
 
 namespace KeyBindTimer;
 
